@@ -181,7 +181,7 @@ public static class CertUtils
         var certPathBuilder = new PkixCertPathBuilder();
         var result = certPathBuilder.Build(pkixBuilderParameters);
 
-        foreach (var cp in result.CertPath.Certificates)
+        foreach (X509Certificate cp in result.CertPath.Certificates)
         {
             results.Add(cp);
         }
