@@ -581,9 +581,9 @@ public static class CertUtils
     {
         try
         {
-            // A missing environment variable gives a relative URL starting with "/" that
-            // WebRequest cannot use, and the failure comes back as an error object.
-            WebRequest request = WebRequest.Create(Environment.GetEnvironmentVariable("LLAMA_INSTALACION_URL") + "/" + uuid);
+            // A missing environment variable gives a URL starting with "/" that is no HTTP URL
+            // (a file path on Unix), and the failure comes back as an error object.
+            WebRequest request = WebRequest.CreateHttp(Environment.GetEnvironmentVariable("LLAMA_INSTALACION_URL") + "/" + uuid);
             request.Method = "post";
             if (auth != null)
             {
