@@ -128,7 +128,31 @@ public class CertUtilsTests
         var crlBytes = crl.Build(root, BigInteger.One, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         IndecopiService.store = new List<X509Certificate2> { root };
 
-        using var listener = new HttpListener();
+        using var listener = Serve(port, crlBytes);
+
+        CertUtils.CheckRevocation(Bc(good), new List<X509Certificate2> { good }, DateTime.Now);
+        Assert.Equal("CheckRevocation - El certificado está revocado.",
+            Assert.Throws<Exception>(() => CertUtils.CheckRevocation(Bc(revoked), new List<X509Certificate2> { revoked }, DateTime.Now)).Message);
+    }
+
+    [Fact]
+    public void DownloadsIssuerNamedInCertificate()
+    {
+        var port = FreePort();
+        var root = Make("Root", usage: CA);
+        var leaf = Make("Leaf", root, caIssuersUrl: $"http://127.0.0.1:{port}/root.cer");
+        using var listener = Serve(port, root.RawData);
+
+        Assert.Equal(Bc(root), AdobeEnablingLtv.getIssuerCertificate(Bc(leaf)));
+        Assert.Null(AdobeEnablingLtv.getIssuerCertificate(Bc(root)));
+    }
+
+    /// <summary>
+    /// Answers every request on http://127.0.0.1:port/ with content until the listener is disposed.
+    /// </summary>
+    private static HttpListener Serve(int port, byte[] content)
+    {
+        var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         Task.Run(() =>
@@ -136,14 +160,11 @@ public class CertUtilsTests
             while (listener.IsListening)
             {
                 var context = listener.GetContext();
-                context.Response.OutputStream.Write(crlBytes);
+                context.Response.OutputStream.Write(content);
                 context.Response.Close();
             }
         });
-
-        CertUtils.CheckRevocation(Bc(good), new List<X509Certificate2> { good }, DateTime.Now);
-        Assert.Equal("CheckRevocation - El certificado está revocado.",
-            Assert.Throws<Exception>(() => CertUtils.CheckRevocation(Bc(revoked), new List<X509Certificate2> { revoked }, DateTime.Now)).Message);
+        return listener;
     }
 
     internal static int FreePort()

@@ -22,7 +22,7 @@ internal static class TestCertificates
     /// </summary>
     public static X509Certificate2 Make(string cn, X509Certificate2 issuer = null,
         X509KeyUsageFlags usage = X509KeyUsageFlags.DigitalSignature, AsymmetricAlgorithm key = null,
-        bool sha1 = false, DateTimeOffset? notBefore = null, DateTimeOffset? notAfter = null, string crlUrl = null)
+        bool sha1 = false, DateTimeOffset? notBefore = null, DateTimeOffset? notAfter = null, string crlUrl = null, string caIssuersUrl = null)
     {
         key ??= RSA.Create(2048);
         var request = new CertificateRequest(new X500DistinguishedName($"CN={cn}"), new PublicKey(key),
@@ -36,6 +36,10 @@ internal static class TestCertificates
         if (crlUrl != null)
         {
             request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { crlUrl }));
+        }
+        if (caIssuersUrl != null)
+        {
+            request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(null, new[] { caIssuersUrl }));
         }
         var issuerKey = issuer?.GetRSAPrivateKey() ?? (RSA)key;
         var generator = sha1 ? new Sha1Generator(issuerKey) : X509SignatureGenerator.CreateForRSA(issuerKey, RSASignaturePadding.Pkcs1);
