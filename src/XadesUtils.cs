@@ -27,18 +27,17 @@ public class SelberelLtvVerifier : iText.Signatures.LtvVerifier
                     // an intermediate throws here and is tried against the next root.
                     signCert.Verify(root.GetPublicKey());
 
-                    // The first root whose key verifies the signature ends the check with this
-                    // single result, so the base chain and revocation checks are skipped for that
-                    // certificate.
+                    // The first root whose key verifies the signature ends the search; the base chain
+                    // and revocation checks below still run for that certificate.
                     result.Add(new iText.Signatures.VerificationOK(signCert, this.GetType(), "Certificate verified against root store."));
-                    return result;
+                    break;
                 }
                 catch (Org.BouncyCastle.Security.GeneralSecurityException)
                 {
                     // Ignorar porque no sirve este certificado
                 }
             }
-            // No root matched, so result is still empty and ends up holding only the base results.
+            // When no root matched, result is still empty and ends up holding only the base results.
             var parentOk = base.Verify(signCert, issuerCert, signDate);
             result.AddRange(parentOk);
             return result;

@@ -2,6 +2,7 @@ namespace VelvaNia.Core.Tests;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -61,8 +62,11 @@ public class PdfSignatureTests
 
         var direct = verifier.Verify(Bc(Make("Direct", root)), Bc(root), DateTime.UtcNow);
         var throughIntermediate = verifier.Verify(Bc(Make("Leaf", intermediate)), Bc(intermediate), DateTime.UtcNow);
+        var expired = Make("Expired", root, notBefore: DateTimeOffset.UtcNow.AddDays(-10), notAfter: DateTimeOffset.UtcNow.AddDays(-1));
 
-        Assert.Equal("SelberelLtvVerifier: Certificate verified against root store.", Assert.Single(direct).ToString());
+        Assert.Equal(new[] { "SelberelLtvVerifier: Certificate verified against root store.", "LtvVerifier: Certificate verified." },
+            direct.Select(ok => ok.ToString()));
+        Assert.ThrowsAny<GeneralSecurityException>(() => verifier.Verify(Bc(expired), Bc(root), DateTime.UtcNow));
         Assert.Equal("LtvVerifier: Certificate verified.", Assert.Single(throughIntermediate).ToString());
     }
 }
