@@ -77,19 +77,19 @@ public static class XmlUtils
         {
             signedDoc = xadesService.Sign(new MemoryStream(xml), parameters);
         }
-        var outpuStream = new MemoryStream();
-        signedDoc.Save(outpuStream);
-        return outpuStream.ToArray();
+        var outputStream = new MemoryStream();
+        signedDoc.Save(outputStream);
+        return outputStream.ToArray();
 
     }
 
     public static bool Verify(byte[] xml)
     {
         var xadesService = new XadesService();
-        var signedDcoument = xadesService.Load(new MemoryStream(xml));
+        var signedDocument = xadesService.Load(new MemoryStream(xml));
         var result = false;
         // Every signature must be valid; the first invalid one returns false at once.
-        foreach (var sign in signedDcoument)
+        foreach (var sign in signedDocument)
         {
             var rslt = xadesService.Validate(sign);
             if (!rslt.IsValid)
@@ -121,8 +121,8 @@ public static class XmlUtils
             signedDoc = xadesService.Sign(new MemoryStream(xml), parameters);
         }
         XadesT(signedDoc, SignatureFormat.XAdES_T);
-        var outpuStream = new MemoryStream();
-        signedDoc.Save(outpuStream);
+        var outputStream = new MemoryStream();
+        signedDoc.Save(outputStream);
     }
     public static void XadesT(SignatureDocument sigDocument, SignatureFormat formato)
     {
