@@ -262,7 +262,7 @@ public static class CertUtils
 
         chain.ChainPolicy = chainPolicy;
 
-        bool isValid = chain.Build(cert);
+        chain.Build(cert);
 
         // Elements run from the leaf to the root as far as the platform could build.
         return chain.ChainElements.Select(x => x.Certificate).ToList();
@@ -280,8 +280,7 @@ public static class CertUtils
     public static string getValueOid(X509Name name, DerObjectIdentifier oid)
     {
         // Only the first value is returned; a name without that attribute gives null.
-        string cn = name.GetValueList(oid).OfType<string>().FirstOrDefault();
-        return cn;
+        return name.GetValueList(oid).OfType<string>().FirstOrDefault();
     }
 
 
@@ -598,7 +597,7 @@ public static class CertUtils
                     action = "firmar_csr",
                     csr
                 };
-                var body = JsonConvert.SerializeObject(payload).ToString();
+                var body = JsonConvert.SerializeObject(payload);
 
                 var data = Encoding.UTF8.GetBytes(body);
 
